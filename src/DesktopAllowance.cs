@@ -43,6 +43,12 @@ sealed record WirelessAllowance(
     }
 }
 
+enum AllowanceError
+{
+    Disabled, Legacy, Unavailable, LinkRequired, Limit, SettlementPending, ReservationEnded,
+    SubscriptionRequired, Unlinked, LimitReached, Rejected,
+}
+
 sealed class AllowanceException(AllowanceError reason)
     : IOException("Wireless allowance is unavailable.")
 {

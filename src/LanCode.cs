@@ -5,9 +5,6 @@ using System.Security.Cryptography;
 
 namespace Bellalia;
 
-internal sealed record LanEndpoint(IPAddress Address, int Port, string Token);
-internal sealed record LanIncomingProgress(string PackageID, long ReceivedBytes, long TotalBytes, long Started);
-
 internal static class LanWire
 {
     /// <summary>

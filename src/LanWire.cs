@@ -7,6 +7,9 @@ using System.Text;
 
 namespace Bellalia;
 
+internal sealed record LanEndpoint(IPAddress Address, int Port, string Token);
+internal sealed record LanIncomingProgress(string PackageID, long ReceivedBytes, long TotalBytes, long Started);
+
 internal static class LanWire
 {
     /// <summary>

@@ -7,6 +7,8 @@ using System.Text.RegularExpressions;
 
 namespace Bellalia;
 
+internal enum TransferMode { Wireless, Cable }
+
 internal sealed record PairingCode(
     string Secret,
     string? Room = null,

@@ -107,6 +107,79 @@ internal static class TransferPackage
         }
     }
 
+    /// <summary>
+    /// Reads back exactly what Seal writes and restores the file into destination under its stored
+    /// name, numbering it when that name is taken. A package that was truncated, altered or sealed
+    /// under another code throws InvalidPackage, and no partial output is left behind.
+    /// </summary>
+    public static async Task<TransferFile> Open(
+        TransferFile package,
+        string destination,
+        PairingCode pair,
+        CancellationToken cancellation,
+        Action<long, string?> progress)
+    {
+        CheckSource(package.Path);
+        string? partial = null;
+        try
+        {
+            await using FileStream input = OpenRead(package.Path);
+            byte[] header = new byte[HeaderSize];
+            await input.ReadExactlyAsync(header, cancellation).ConfigureAwait(false);
+            if (!header.AsSpan(0, Signature.Length).SequenceEqual(Signature))
+                throw InvalidPackage();
+            using Records records = new(pair, header);
+            byte[] metadata = await records.Read(input, 0, MetadataSize, cancellation).ConfigureAwait(false);
+            long size = BinaryPrimitives.ReadInt64BigEndian(metadata);
+            int nameLength = BinaryPrimitives.ReadUInt16BigEndian(metadata.AsSpan(8));
+            if (size < 0 || size > input.Length || nameLength is < 1 or > 255 || PackagedSize(size) != input.Length)
+                throw InvalidPackage();
+            string name = StrictUtf8.GetString(metadata, 10, nameLength);
+            try { EncodeName(name); }
+            catch (InvalidDataException error) { throw InvalidPackage(error); }
+
+            Directory.CreateDirectory(destination);
+            partial = Path.Combine(destination, "Bellalia-" + Guid.NewGuid().ToString("N") + ".partial");
+            await using (FileStream output = CreateFile(partial))
+            {
+                long remaining = size;
+                progress(0, name);
+                while (remaining > 0)
+                {
+                    int count = (int)Math.Min(remaining, ChunkSize);
+                    byte[] chunk = await records.Read(input, 1, count, cancellation).ConfigureAwait(false);
+                    await output.WriteAsync(chunk, cancellation).ConfigureAwait(false);
+                    remaining -= count;
+                    progress(size - remaining, name);
+                }
+                byte[] trailer = await records.Read(input, 2, 8, cancellation).ConfigureAwait(false);
+                if (BinaryPrimitives.ReadInt64BigEndian(trailer) != size || input.ReadByte() != -1)
+                    throw InvalidPackage();
+            }
+            cancellation.ThrowIfCancellationRequested();
+            for (int copy = 1; ; copy++)
+            {
+                string restored = Path.Combine(destination, copy == 1
+                    ? name
+                    : $"{Path.GetFileNameWithoutExtension(name)} ({copy}){Path.GetExtension(name)}");
+                try
+                {
+                    File.Move(partial, restored);
+                    return TransferFile.FromPath(restored);
+                }
+                catch (IOException) when (File.Exists(restored)) { }
+            }
+        }
+        catch (Exception error) when (error is CryptographicException or EndOfStreamException or ArgumentException)
+        {
+            throw InvalidPackage(error);
+        }
+        finally
+        {
+            if (partial is not null) DeleteFile(partial);
+        }
+    }
+
     public static FileInfo CheckSource(string path)
     {
         FileInfo source = new(path);

@@ -1,5 +1,7 @@
 namespace Bellalia;
 
+internal enum TransferProgressPhase { Queued, Encrypting, Uploading, Downloading, Verifying, Complete, Discarded }
+
 internal sealed record TransferProgressFile(
     int Index,
     string Name,
