@@ -125,6 +125,59 @@ static class NearbyPin
         }
     }
 
+    /// <summary>
+    /// The host side of Connect, step by step: the client's PIN1 arrives in line, the pairing is
+    /// reserved, and the PIN is shown through approve. Only a client whose PIN matched sends its
+    /// envelope, which must name the address the connection came from.
+    /// </summary>
+    public static async Task Accept(
+        NetworkStream stream, string line, IPAddress address, PairingCode own, Func<IDisposable> reserve,
+        Func<string, CancellationToken, Task<bool>> approve, CancellationToken approval, Action<PairingCode> pair,
+        CancellationToken cancellation)
+    {
+        try
+        {
+            using var wire = new LanWire.Connection(stream, cancellation, Lifetime);
+            var (clientPublic, clientCommitment) = ReadCommitment(line, "PIN1");
+            using var reservation = reserve();
+            using var agreement = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+            var hostPublic = ExportPublic(agreement);
+            var hostNonce = RandomNumberGenerator.GetBytes(NonceLength);
+            // Our commitment goes out before the client reveals its nonce, as Connect expects.
+            await wire.WriteLine(
+                "PIN2 " + Convert.ToBase64String(hostPublic) + " " +
+                Convert.ToBase64String(Commit(hostPublic, hostNonce))).ConfigureAwait(false);
+            var clientNonce = ReadValue(await wire.ReadLine(128).ConfigureAwait(false), "PIN3", NonceLength);
+            CheckCommitment(clientPublic, clientNonce, clientCommitment);
+            await wire.WriteLine("PIN4 " + Convert.ToBase64String(hostNonce)).ConfigureAwait(false);
+            // The client's key is the peer key for ECDH; the context keeps the client-then-host order.
+            var key = DeriveKey(agreement, clientPublic, clientPublic, hostPublic, clientNonce, hostNonce);
+            try
+            {
+                // Only an explicit approval lets the exchange go on; a refusal closes it.
+                if (!await approve(FormatPin(key), approval).ConfigureAwait(false))
+                    return;
+                var peer = Decrypt(
+                    ReadEnvelope(await wire.ReadLine(EnvelopeLineLimit).ConfigureAwait(false), "PIN5"), key, ClientContext);
+                if (!peer.Local.Address.Equals(address) || peer.Local.Token == own.Local.Token)
+                    throw InvalidPairing();
+                pair(peer);
+                await wire.WriteLine("PIN6 " + Encrypt(own, key, HostContext)).ConfigureAwait(false);
+                // The client closes the connection once it has read our details.
+                await WaitForDisconnect(stream, cancellation).ConfigureAwait(false);
+            }
+            finally
+            {
+                CryptographicOperations.ZeroMemory(key);
+            }
+        }
+        catch (Exception problem)
+            when (problem is ArgumentException or CryptographicException)
+        {
+            throw new InvalidDataException(InvalidPairing().Message, problem);
+        }
+    }
+
     static async Task WaitForDisconnect(NetworkStream stream, CancellationToken cancellation)
     {
         var nothingAccepted = new byte[1];

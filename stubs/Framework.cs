@@ -1,5 +1,5 @@
 // Stand-ins for .NET 8+ members that net48 lacks and the Polyfill package leaves out:
-// HMACSHA256.HashData, array ranges (RuntimeHelpers.GetSubArray), AsSpan from an Index,
+// HMACSHA256.HashData, TcpListener.AcceptTcpClientAsync with a token, array ranges (RuntimeHelpers.GetSubArray), AsSpan from an Index,
 // await using on FileStream, TextBox.PlaceholderText and ApplicationConfiguration.Initialize.
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
@@ -15,6 +15,14 @@ namespace System
                 using HMACSHA256 hash = new(key);
                 return hash.ComputeHash(source);
             }
+        }
+
+        /// <summary>Waits for a connection until the token ends, leaving no accept pending after it.</summary>
+        public static async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(this System.Net.Sockets.TcpListener listener, CancellationToken cancellation)
+        {
+            while (!listener.Pending())
+                await Task.Delay(50, cancellation).ConfigureAwait(false);
+            return await listener.AcceptTcpClientAsync().ConfigureAwait(false);
         }
 
         public static Span<T> AsSpan<T>(this T[] array, Index startIndex) =>
