@@ -12,7 +12,7 @@ namespace Bellalia;
 internal static class WindowsDnsSd
 {
     private static readonly TimeSpan RefreshInterval = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan QueryInterval = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan QueryInterval = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan Stale = TimeSpan.FromSeconds(10);
     /// <summary>The discovery ids this process announces, so a browse leaves its own device out.</summary>
     private static readonly ConcurrentDictionary<string, byte> Own = new(StringComparer.Ordinal);
@@ -73,12 +73,12 @@ internal static class WindowsDnsSd
 
     /// <summary>
     /// Asks the network for the peer's current records. Returns null when the peer doesn't answer
-    /// within two seconds.
+    /// within three seconds.
     /// </summary>
     public static async Task<Capabilities?> ResolveCapabilities(NearbyPeer peer, CancellationToken cancellation)
     {
         using Browse browse = new();
-        for (int attempt = 0; attempt < 20 && browse.IsAvailable; attempt++)
+        for (int attempt = 0; attempt < 30 && browse.IsAvailable; attempt++)
         {
             if (browse.Find(peer.FullName) is { } found) return found;
             await Task.Delay(100, cancellation).ConfigureAwait(false);
