@@ -5,7 +5,9 @@ namespace Bellalia;
 
 internal sealed class DesktopAccount
 {
-    private readonly DesktopAccountApi api = new(DesktopAccountApi.SandboxConfigured);
+    // BELLALIA_ACCOUNT_API points the account service elsewhere, such as the stand-in in stubs/.
+    private readonly DesktopAccountApi api = new(DesktopAccountApi.SandboxConfigured,
+        Environment.GetEnvironmentVariable("BELLALIA_ACCOUNT_API") is { Length: > 0 } endpoint ? new Uri(endpoint) : null);
     private readonly string credentialFile;
     private string? storedSecret;
     private DateTimeOffset refreshAfter = DateTimeOffset.MinValue;
@@ -17,6 +19,11 @@ internal sealed class DesktopAccount
     public DesktopAccountApi.Link? PendingLink { get; private set; }
     public string? ActivePlanTitle => entitlement?.ActiveTitle(DateTimeOffset.UtcNow);
     public bool Linked => storedSecret != null;
+    /// <summary>
+    /// Wi-Fi needs a linked account whose allowance is known, or an active paid plan.
+    /// </summary>
+    public bool CanUseWireless => Linked && (Allowance.State == DesktopAllowance.ViewState.Available || ActivePlanTitle != null);
+    public string? CurrentPlanTitle => Linked ? ActivePlanTitle ?? Allowance.Balance?.Title : null;
     public bool CredentialRemembered { get; private set; } = true;
     public bool IsSandbox => api.EnvironmentName == "Sandbox";
     public string? Notice { get; private set; }

@@ -200,8 +200,8 @@ sealed class DesktopAllowance
             return null;
         }
         catch (AllowanceException error) when (error.Reason is
-            AllowanceError.SubscriptionRequired or AllowanceError.Unlinked or
-            AllowanceError.LimitReached or AllowanceError.Rejected)
+            AllowanceError.SubscriptionRequired or AllowanceError.LinkRequired or
+            AllowanceError.Limit or AllowanceError.Rejected)
         {
             Discard(id);
             MarkEnabled();
