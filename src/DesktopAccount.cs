@@ -23,6 +23,8 @@ internal sealed class DesktopAccount
     /// Wi-Fi needs a linked account whose allowance is known, or an active paid plan.
     /// </summary>
     public bool CanUseWireless => Linked && (Allowance.State == DesktopAllowance.ViewState.Available || ActivePlanTitle != null);
+    /// <summary>The web page where the pending code is confirmed, while it is still valid.</summary>
+    public Uri? SignInUrl => PendingLink is { } link ? api.BrowserSignInUrl(link) : null;
     public string? CurrentPlanTitle => Linked ? ActivePlanTitle ?? Allowance.Balance?.Title : null;
     public bool CredentialRemembered { get; private set; } = true;
     public bool IsSandbox => api.EnvironmentName == "Sandbox";

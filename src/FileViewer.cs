@@ -110,5 +110,9 @@ internal static partial class FileViewer
         using Process? _ = Process.Start(start);
     }
 
+    /// <summary>The images and PDFs that TypeName names; only these are previewed or opened.</summary>
+    public static bool Supported(TransferFile file) =>
+        Extension(file) is ".pdf" or ".png" or ".jpg" or ".jpeg" or ".gif" or ".bmp" or ".tif" or ".tiff";
+
     private static string Extension(TransferFile file) => Path.GetExtension(file.Name).ToLowerInvariant();
 }

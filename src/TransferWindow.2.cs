@@ -17,7 +17,7 @@ partial class TransferWindow
         Add(panel, Header(mode == TransferMode.Cable ? "Cable setup" : "Connect",
             "Open Bellalia on the sending and receiving devices.", null), 19);
 
-        var connection = Segments("Connection", new[]
+        var connection = Segments("Connection", new (string, bool, Action)[]
         {
             ("Wireless", mode == TransferMode.Wireless, () => Go(Page.Send, TransferMode.Wireless)),
             ("Cable", mode == TransferMode.Cable, () => Go(Page.Receive, TransferMode.Cable))
@@ -29,7 +29,7 @@ partial class TransferWindow
         };
         connection.Margin = new Padding(0, 0, 12, 0);
         controls.Controls.Add(connection);
-        controls.Controls.Add(Segments("Direction", new[]
+        controls.Controls.Add(Segments("Direction", new (string, bool, Action)[]
         {
             ("Share", send, () => Go(Page.Send)),
             ("Receive", !send, () => Go(Page.Receive))
@@ -162,7 +162,7 @@ partial class TransferWindow
     });
 
     private Task BeginNearbyPin(NearbyPeer device) =>
-        RunPin(device.Name, cancellation => app.ConnectNearby(device, cancellation));
+        RunPin(device.Name, cancellation => ConnectPeerAsync(device, cancellation));
 
     private async Task RunPin(string? device, Func<CancellationToken, Task> connect)
     {
@@ -520,7 +520,7 @@ partial class TransferWindow
                 SetNotice("");
             // The timer is started only when transfer is not null, so the null-forgiving access
             // holds.
-            progressPanel.ShowProgress(snapshot, transfer!.Elapsed, live: true);
+            progressPanel.ShowProgress(snapshot, transfer!.Elapsed, running: true);
         };
         if (transfer != null)
             refresh.Start();

@@ -181,7 +181,7 @@ internal sealed partial class TransferWindow : Form
         }
     }
 
-    private sealed class PlatformMesh : Control
+    private sealed partial class PlatformMesh : Control
     {
         private readonly Font captionFont = new("Segoe UI Semibold", 9);
 
@@ -276,7 +276,7 @@ internal sealed partial class TransferWindow : Form
         private static Rectangle Centered(Point center, int width, int height) => new(center.X - width / 2, center.Y - height / 2, width, height);
     }
 
-    private sealed class DeviceArt : PictureBox
+    private sealed partial class DeviceArt : PictureBox
     {
         public DeviceArt(Image artwork)
         {

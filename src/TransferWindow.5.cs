@@ -2,7 +2,7 @@ namespace Bellalia;
 
 internal sealed partial class TransferWindow : Form
 {
-	private async Task ConnectPeerAsync(WindowsDnsSd.ResolvedPeer device, CancellationToken cancellation)
+	private async Task ConnectPeerAsync(NearbyPeer device, CancellationToken cancellation)
 	{
 		SetNotice($"Finding {device.Name}…");
 		var pairingPeer = await WindowsDnsSd.ResolveCapabilities(device, cancellation);
