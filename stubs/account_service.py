@@ -29,6 +29,9 @@ def view(account):
 
 
 class Handler(BaseHTTPRequestHandler):
+    # Keeps connections open between requests, as the HTTP client expects.
+    protocol_version = "HTTP/1.1"
+
     def reply(self, status, body):
         data = json.dumps(body).encode()
         self.send_response(status)
