@@ -21,12 +21,22 @@ internal static class WindowsDnsSd
 
     private static DomainName ServiceName => new(NearbyPeer.ServiceType[..^".local".Length]);
 
+    /// <summary>
+    /// Discovery runs only over IPv4 on networks with a private address, the networks that the
+    /// Wi-Fi receiver listens on.
+    /// </summary>
+    private static MulticastService PrivateNetworks() => new(networks => networks.Where(network =>
+        network.GetIPProperties().UnicastAddresses.Any(address => LanWire.IsPrivate(address.Address))))
+    {
+        UseIpv6 = false,
+    };
+
     public static async Task Advertise(IPAddress address, int port, string discoveryId, Func<bool> pinAdvertised, CancellationToken cancellation)
     {
         Own[discoveryId] = 0;
         try
         {
-            using MulticastService multicast = new();
+            using MulticastService multicast = PrivateNetworks();
             using ServiceDiscovery discovery = new(multicast);
             bool pin = pinAdvertised();
             ServiceProfile profile = Profile(address, port, discoveryId, pin);
@@ -99,7 +109,7 @@ internal static class WindowsDnsSd
         {
             try
             {
-                multicast = new MulticastService();
+                multicast = PrivateNetworks();
                 discovery = new ServiceDiscovery(multicast);
                 discovery.ServiceInstanceDiscovered += (_, args) => Remember(args.Message);
                 discovery.ServiceInstanceShutdown += (_, args) => found.TryRemove(args.ServiceInstanceName.ToString().TrimEnd('.'), out var _);
