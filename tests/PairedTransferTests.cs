@@ -54,6 +54,22 @@ public sealed class PairedTransferTests : IDisposable
     }
 
     [Fact]
+    public async Task NearbyPinPairsBothDevices()
+    {
+        using PairedTransfer host = new(Path.Combine(folder, "host"), null);
+        await host.CreateInvite(TransferMode.Wireless, CancellationToken.None);
+        LanEndpoint endpoint = PairingCode.Parse(host.LastInvite(TransferMode.Wireless)!).Local!;
+        TaskCompletionSource<string> shown = new();
+        using CancellationTokenSource limit = new(TimeSpan.FromSeconds(30));
+        Task armed = host.ArmNearbyPin((pin, _) => { shown.TrySetResult(pin); return Task.FromResult(true); }, limit.Token);
+
+        await device.ConnectNearby(new IPEndPoint(endpoint.Address, endpoint.Port), async (_, _) => await shown.Task, limit.Token);
+        await armed;
+        Assert.Equal(host.LastInvite(TransferMode.Wireless), device.PairedWirelessCode);
+        Assert.Equal(device.LastInvite(TransferMode.Wireless), host.PairedWirelessCode);
+    }
+
+    [Fact]
     public async Task RefusedReservationSendsNothing()
     {
         using Peer peer = Peer.Start(Path.Combine(folder, "b"));

@@ -124,4 +124,21 @@ public sealed class WirelessTests : IDisposable
         Assert.Equal(client.Code, host.PairedCode);
         await armed;
     }
+
+    [Fact]
+    public async Task OnlyThreePinExchangesStartWithinOnePinLifetime()
+    {
+        LanReceiver host = Receiver();
+        LanReceiver client = Receiver();
+        IPEndPoint endpoint = new(host.Code.Local!.Address, host.Code.Local.Port);
+        using CancellationTokenSource stop = new(TimeSpan.FromSeconds(30));
+        _ = host.ArmNearbyPin((_, _) => Task.FromResult(true), stop.Token);
+        for (int attempt = 0; attempt < 3; attempt++)
+            await Assert.ThrowsAsync<InvalidDataException>(() =>
+                NearbyPin.Connect(endpoint, client.Code, (_, _) => Task.FromResult<string?>("x"), CancellationToken.None));
+        // The fourth exchange is closed before any key is sent back.
+        await Assert.ThrowsAnyAsync<IOException>(() =>
+            NearbyPin.Connect(endpoint, client.Code, (_, _) => Task.FromResult<string?>("x"), CancellationToken.None));
+        stop.Cancel();
+    }
 }
