@@ -99,7 +99,7 @@ internal sealed class PairedTransfer(string directory, Uri? mailbox) : IDisposab
         PairingCode pair = PairingCode.Parse(code);
         bool wireless = pair.Mode == TransferMode.Wireless;
         if (wireless && pair.Local is null)
-            CheckLocalWireless();
+            throw RelayUnavailable();
         long[] sizes = files.Select(file => TransferPackage.CheckSource(file.Path).Length).ToArray();
         TransferProgress work = new(files.Select((file, index) => wireless
             ? new TransferProgressPlan(file.Name, TransferProgressPhase.Encrypting, sizes[index],
@@ -188,8 +188,11 @@ internal sealed class PairedTransfer(string directory, Uri? mailbox) : IDisposab
     private void CheckLocalWireless()
     {
         if (!UsesLocalWireless)
-            throw new InvalidOperationException("Wi-Fi through a relay isn't available on this device.");
+            throw RelayUnavailable();
     }
+
+    private static InvalidOperationException RelayUnavailable() =>
+        new("Wi-Fi through a relay isn't available on this device.");
 
     public void Dispose() => receiver?.Dispose();
 }
