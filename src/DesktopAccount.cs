@@ -14,15 +14,18 @@ internal sealed class DesktopAccount
     private DesktopAccountApi.Entitlement? entitlement;
     private bool busy;
     private string? planTitle;
+    private bool confirmed;
 
     public DesktopAllowance Allowance { get; }
     public DesktopAccountApi.Link? PendingLink { get; private set; }
     public string? ActivePlanTitle => entitlement?.ActiveTitle(DateTimeOffset.UtcNow);
     public bool Linked => storedSecret != null;
     /// <summary>
-    /// Wi-Fi needs a linked account whose allowance is known, or an active paid plan.
+    /// Wi-Fi needs a linked account that the service has confirmed (or whose allowance is known),
+    /// or an active paid plan, unless the allowance says the link is required.
     /// </summary>
-    public bool CanUseWireless => Linked && (Allowance.State == DesktopAllowance.ViewState.Available || ActivePlanTitle != null);
+    public bool CanUseWireless => Linked && Allowance.State != DesktopAllowance.ViewState.LinkRequired &&
+        (confirmed || Allowance.State == DesktopAllowance.ViewState.Available || ActivePlanTitle != null);
     /// <summary>The web page where the pending code is confirmed, while it is still valid.</summary>
     public Uri? SignInUrl => PendingLink is { } link ? api.BrowserSignInUrl(link) : null;
     public string? CurrentPlanTitle => Linked ? ActivePlanTitle ?? Allowance.Balance?.Title : null;
@@ -103,6 +106,7 @@ internal sealed class DesktopAccount
         refreshAfter = now.AddSeconds(Linked ? 45 : 3);
         var noticeBeforeRefresh = Notice;
         var wasLinked = Linked;
+        var wasConfirmed = confirmed;
         var previousLink = PendingLink;
         try
         {
@@ -120,11 +124,13 @@ internal sealed class DesktopAccount
                     PendingLink = null;
                 }
                 entitlement = status.Entitlement;
+                confirmed = true;
                 Notice = null;
             }
             else if (Linked)
             {
                 entitlement = null;
+                confirmed = false;
                 Notice = "Couldn’t verify this link. Try again.";
             }
             else
@@ -148,7 +154,7 @@ internal sealed class DesktopAccount
         var shownPlanTitle = entitlement?.ActiveTitle(DateTimeOffset.UtcNow);
         // Changed is raised only when something the user sees has changed.
         var changed = shownPlanTitle != planTitle || noticeBeforeRefresh != Notice
-                      || wasLinked != Linked || previousLink != PendingLink;
+                      || wasLinked != Linked || wasConfirmed != confirmed || previousLink != PendingLink;
         planTitle = shownPlanTitle;
         if (!cancellation.IsCancellationRequested && changed) Changed?.Invoke();
     }
@@ -192,6 +198,7 @@ internal sealed class DesktopAccount
         storedSecret = null;
         Allowance.SetCredential(null);
         entitlement = null;
+        confirmed = false;
         planTitle = null;
         PendingLink = null;
         // Reset to true because there is no credential left to save.

@@ -46,7 +46,7 @@ sealed record WirelessAllowance(
 enum AllowanceError
 {
     Disabled, Legacy, Unavailable, LinkRequired, Limit, SettlementPending, ReservationEnded,
-    SubscriptionRequired, Unlinked, LimitReached, Rejected,
+    SubscriptionRequired, Rejected,
 }
 
 sealed class AllowanceException(AllowanceError reason)

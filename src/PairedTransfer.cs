@@ -43,10 +43,11 @@ internal sealed class PairedTransfer(string directory, Uri? mailbox) : IDisposab
         old?.Dispose();
     }
 
-    /// <summary>Stops the Wi-Fi code unless packages still wait to be restored from it.</summary>
+    /// <summary>Stops the Wi-Fi code; the receiver stays while packages wait to be restored from it.</summary>
     public void PauseWirelessReceive()
     {
-        if (receiver?.StopListening(onlyIfEmpty: true) != true)
+        receiver?.StopListening();
+        if (receiver is null || receiver.HasPending)
             return;
         receiver.Dispose();
         receiver = null;
@@ -124,6 +125,7 @@ internal sealed class PairedTransfer(string directory, Uri? mailbox) : IDisposab
         {
             for (int index = 0; index < files.Count; index++)
             {
+                receiver?.TouchPair(pair);
                 TransferFile package = await Seal(work, index, files[index], folder, pair, cancellation).ConfigureAwait(true);
                 int current = index;
                 await LanWire.Send(pair.Local!, package, new FileInfo(package.Path).Length, Guid.NewGuid().ToString("N"),

@@ -102,7 +102,6 @@ internal sealed class ECDiffieHellman : IDisposable
             X = PublicKey.Q.Normalize().AffineXCoord.GetEncoded(),
             Y = PublicKey.Q.Normalize().AffineYCoord.GetEncoded(),
         },
-        D = includePrivateParameters ? privateKey?.D.ToByteArrayUnsigned() : null,
     };
 
     public byte[] DeriveRawSecretAgreement(ECPublicKeyParameters otherPartyPublicKey)

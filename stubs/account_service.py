@@ -1,25 +1,32 @@
 #!/usr/bin/env python3
 """Stand-in for Bellalia's account service (a sign-in and billing service, not rebuilt here).
 
-Answers the calls DesktopAccountApi makes, on 127.0.0.1 only: a device link is confirmed once it
-has been polled, no paid entitlement is ever reported (every account is on the free plan), and the
-free Wi-Fi allowance (one transfer up to 1 GB) keeps real bookkeeping of reservations and settlements.
+Answers the calls DesktopAccountApi makes, on 127.0.0.1 only, for one account: a device link is
+confirmed once it has been polled, no paid entitlement is ever reported (the account is on the free
+plan), and the free Wi-Fi allowance (one transfer up to 1 GB) keeps real bookkeeping of reservations
+and settlements across links. Links and allowance are kept in the --state file, so neither a relink
+nor a restart hands out the free transfer again.
 
-    python3 stubs/account_service.py [--port 8765] [--code-lifetime 600]
+    python3 stubs/account_service.py [--port 8765] [--code-lifetime 600] [--state FILE]
 
 Point Bellalia at it with BELLALIA_ACCOUNT_API=http://127.0.0.1:8765/api/bellalia/device/
 """
-import argparse, json, secrets, threading, time
+import argparse, json, os, secrets, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 FREE_BYTES = 1_000_000_000
 lock = threading.Lock()
-links = {}         # device secret -> {"code", "expires", "polls", "linked"}
-allowances = {}    # device secret -> {"bytes", "transfers", "reservations": {id: (bytes, open)}}
+# links: device secret -> {"code", "expires", "polls", "linked"};
+# account: {"bytes", "transfers", "reservations": {id: [bytes, open]}}
+state = {"links": {}, "account": {"bytes": FREE_BYTES, "transfers": 1, "reservations": {}}}
 
 
-def allowance_of(secret):
-    return allowances.setdefault(secret, {"bytes": FREE_BYTES, "transfers": 1, "reservations": {}})
+def save():
+    # Written to a temporary file and moved over the old one, so a stop never leaves half a file.
+    os.makedirs(os.path.dirname(os.path.abspath(args.state)), exist_ok=True)
+    with open(args.state + ".tmp", "w") as file:
+        json.dump(state, file)
+    os.replace(args.state + ".tmp", args.state)
 
 
 def view(account):
@@ -46,10 +53,13 @@ class Handler(BaseHTTPRequestHandler):
         environment = "Sandbox" if "environment=Sandbox" in query else "Production"
         action = path.rstrip("/").split("/")[-1]
         with lock:
-            if path.endswith("/device/" + action):
-                return self.device(action, body, environment)
-            if path.endswith("/allowance/" + action):
-                return self.allowance(action, body)
+            try:
+                if path.endswith("/device/" + action):
+                    return self.device(action, body, environment)
+                if path.endswith("/allowance/" + action):
+                    return self.allowance(action, body)
+            finally:
+                save()
         self.reply(404, {"error": "not_found"})
 
     def device(self, action, body, environment):
@@ -77,7 +87,6 @@ class Handler(BaseHTTPRequestHandler):
         link = links.get(body.get("credential") or "")
         if link is None or not link["linked"]:
             return self.reply(401, {"error": "link_required"})
-        account = allowance_of(body["credential"])
         if action == "status":
             return self.reply(200, view(account))
         reservation = account["reservations"].get(body.get("id"))
@@ -89,7 +98,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.reply(409, {"error": "allowance_exceeded"})
             account["transfers"] -= 1
             account["bytes"] -= size
-            account["reservations"][body["id"]] = (size, True)
+            account["reservations"][body["id"]] = [size, True]
             return self.reply(200, view(account))
         if action == "settle":
             if reservation is None:
@@ -97,7 +106,7 @@ class Handler(BaseHTTPRequestHandler):
             size, open_ = reservation
             if not open_:
                 return self.reply(409, {"error": "reservation_closed"})
-            account["reservations"][body["id"]] = (size, False)
+            account["reservations"][body["id"]] = [size, False]
             if not body.get("completed"):
                 # A transfer that didn't finish gives its reservation back.
                 account["transfers"] += 1
@@ -112,7 +121,13 @@ class Handler(BaseHTTPRequestHandler):
 parser = argparse.ArgumentParser()
 parser.add_argument("--port", type=int, default=8765)
 parser.add_argument("--code-lifetime", type=float, default=600)
+parser.add_argument("--state", default=os.path.join(os.environ.get("XDG_DATA_HOME") or os.path.expanduser("~/.local/share"),
+                                                    "Bellalia", "account-service.json"))
 args = parser.parse_args()
+if os.path.exists(args.state):
+    with open(args.state) as file:
+        state.update(json.load(file))
+links, account = state["links"], state["account"]
 server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
 print(f"listening on http://127.0.0.1:{server.server_address[1]}/", flush=True)
 server.serve_forever()

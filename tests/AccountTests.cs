@@ -14,14 +14,15 @@ public sealed class AccountTests : IDisposable
 
     private AccountTests(double codeLifetime)
     {
+        // Every test starts with no stored link and a new account, whose state the stand-in keeps
+        // in this home.
+        string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bellalia", "Account");
+        if (Directory.Exists(stored)) Directory.Delete(stored, true);
         string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(AccountTests).Assembly.CodeBase).LocalPath)!, "../../../.."));
-        service = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs", "account_service.py")}\" --port 0 --code-lifetime {codeLifetime}")
+        service = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs", "account_service.py")}\" --port 0 --code-lifetime {codeLifetime} --state \"{Path.Combine(stored, "service.json")}\"")
         { UseShellExecute = false, RedirectStandardOutput = true })!;
         string address = service.StandardOutput.ReadLine()!.Split(' ')[2];
         Environment.SetEnvironmentVariable("BELLALIA_ACCOUNT_API", address + "api/bellalia/device/");
-        // Every test starts with no stored link.
-        string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bellalia", "Account");
-        if (Directory.Exists(stored)) Directory.Delete(stored, true);
     }
 
     public void Dispose()
@@ -55,7 +56,13 @@ public sealed class AccountTests : IDisposable
         Assert.True(account.CanUseWireless);
         Assert.Equal("Free", account.CurrentPlanTitle);
         Assert.Equal("1 transfer left", account.Allowance.Balance!.Slots);
-        Assert.True(new DesktopAccount().Linked);
+        // Restarted, the remembered link allows Wi-Fi once the service confirms it, before the
+        // allowance loads (receiving from the tray never loads it).
+        DesktopAccount restarted = new();
+        Assert.True(restarted.Linked);
+        Assert.False(restarted.CanUseWireless);
+        await restarted.Refresh(CancellationToken.None, force: true);
+        Assert.True(restarted.CanUseWireless);
     }
 
     [Fact]

@@ -80,6 +80,24 @@ public sealed class PairedTransferTests : IDisposable
     }
 
     [Fact]
+    public async Task PausedReceiverStopsListeningAndKeepsWaitingPackages()
+    {
+        using PairedTransfer host = new(Path.Combine(folder, "host"), null);
+        await host.CreateInvite(TransferMode.Wireless, CancellationToken.None);
+        string code = host.LastInvite(TransferMode.Wireless)!;
+        await device.ConnectWireless(code, CancellationToken.None);
+        await device.Send(code, Files("one.png"), new LatestSnapshot(), CancellationToken.None, _ => Task.CompletedTask);
+        Assert.True(host.HasPendingWirelessFiles);
+
+        host.PauseWirelessReceive();
+        Assert.Null(host.LastInvite(TransferMode.Wireless));
+        Assert.Null(host.PairedWirelessCode);
+        List<TransferFile> restored = [];
+        await host.ReceivePendingWireless(new LatestSnapshot(), CancellationToken.None, restored.Add);
+        Assert.Equal("one.png", Assert.Single(restored).Name);
+    }
+
+    [Fact]
     public async Task CablePackagesOpenWithTheCableCode()
     {
         Assert.Null(device.LastInvite(TransferMode.Cable));

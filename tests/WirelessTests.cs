@@ -91,6 +91,8 @@ public sealed class WirelessTests : IDisposable
         await Assert.ThrowsAnyAsync<IOException>(() => LanWire.Connect(host.Code.Local!, third.Code, CancellationToken.None));
 
         await LanWire.Disconnect(host.Code.Local!, client.Code.Local!.Address, CancellationToken.None);
+        // The host stops listening just after it has replied.
+        for (int attempt = 0; attempt < 50 && host.VisibleCode is not null; attempt++) await Task.Delay(100);
         Assert.Null(host.PairedCode);
         Assert.Null(host.VisibleCode);
     }
