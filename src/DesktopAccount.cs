@@ -21,11 +21,12 @@ internal sealed class DesktopAccount
     public string? ActivePlanTitle => entitlement?.ActiveTitle(DateTimeOffset.UtcNow);
     public bool Linked => storedSecret != null;
     /// <summary>
-    /// Wi-Fi needs a linked account that the service has confirmed (or whose allowance is known),
-    /// or an active paid plan, unless the allowance says the link is required.
+    /// Wi-Fi needs a linked account that the service has confirmed (an active paid plan comes only
+    /// with that confirmation) or whose allowance is known, unless the allowance says the link is
+    /// required.
     /// </summary>
     public bool CanUseWireless => Linked && Allowance.State != DesktopAllowance.ViewState.LinkRequired &&
-        (confirmed || Allowance.State == DesktopAllowance.ViewState.Available || ActivePlanTitle != null);
+        (confirmed || Allowance.State == DesktopAllowance.ViewState.Available);
     /// <summary>The web page where the pending code is confirmed, while it is still valid.</summary>
     public Uri? SignInUrl => PendingLink is { } link ? api.BrowserSignInUrl(link) : null;
     public string? CurrentPlanTitle => Linked ? ActivePlanTitle ?? Allowance.Balance?.Title : null;

@@ -85,7 +85,6 @@ internal sealed class PairedTransfer(string directory, Uri? mailbox) : IDisposab
         }
         finally
         {
-            receiver.StopListening();
             PauseWirelessReceive();
         }
     }

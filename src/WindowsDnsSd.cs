@@ -31,6 +31,9 @@ internal static class WindowsDnsSd
         UseIpv6 = false,
     };
 
+    private static bool MulticastUnavailable(Exception error) =>
+        error is System.Net.Sockets.SocketException or InvalidOperationException or IOException;
+
     public static async Task Advertise(IPAddress address, int port, string discoveryId, Func<bool> pinAdvertised, CancellationToken cancellation)
     {
         Own[discoveryId] = 0;
@@ -61,7 +64,7 @@ internal static class WindowsDnsSd
             catch (OperationCanceledException) { }
             discovery.Unadvertise(profile);
         }
-        catch (Exception error) when (error is System.Net.Sockets.SocketException or InvalidOperationException or IOException)
+        catch (Exception error) when (MulticastUnavailable(error))
         {
             // Without multicast the device can still be paired by code or QR link.
         }
@@ -117,7 +120,7 @@ internal static class WindowsDnsSd
                 query = new System.Threading.Timer(_ => Query(), null, TimeSpan.Zero, QueryInterval);
                 IsAvailable = true;
             }
-            catch (Exception error) when (error is System.Net.Sockets.SocketException or InvalidOperationException or IOException)
+            catch (Exception error) when (MulticastUnavailable(error))
             {
                 IsAvailable = false;
             }
