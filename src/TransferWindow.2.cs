@@ -19,8 +19,8 @@ partial class TransferWindow
 
         var connection = Segments("Connection", new (string, bool, Action)[]
         {
-            ("Wireless", mode == TransferMode.Wireless, () => Go(Page.Send, TransferMode.Wireless)),
-            ("Cable", mode == TransferMode.Cable, () => Go(Page.Receive, TransferMode.Cable))
+            ("Wireless", mode == TransferMode.Wireless, () => Go(page, TransferMode.Wireless)),
+            ("Cable", mode == TransferMode.Cable, () => Go(page, TransferMode.Cable))
         });
         var controls = new FlowLayoutPanel
         {

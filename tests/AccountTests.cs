@@ -27,7 +27,9 @@ public sealed class AccountTests : IDisposable
 
     public void Dispose()
     {
+        // Waits for the stand-in to end, so it writes no state while the next test clears it.
         service.Kill();
+        service.WaitForExit();
         service.Dispose();
     }
 
@@ -90,6 +92,13 @@ public sealed class AccountTests : IDisposable
         Assert.False(account.Linked);
         Assert.Null(account.CurrentPlanTitle);
         Assert.False(new DesktopAccount().Linked);
+
+        // A link ended elsewhere refuses the next reservation for that reason.
+        DesktopAccount relinked = await Linked();
+        await new DesktopAccount().Unlink(CancellationToken.None);
+        AllowanceException refused = await Assert.ThrowsAsync<AllowanceException>(() => relinked.Allowance.Reserve(5_000, CancellationToken.None));
+        Assert.Equal(AllowanceError.LinkRequired, refused.Reason);
+        Assert.Equal(DesktopAllowance.ViewState.LinkRequired, relinked.Allowance.State);
     }
 
     [Fact]
