@@ -40,7 +40,7 @@ public sealed class PairedTransferTests : IDisposable
 
         TransferFile[] files = Files("one.png", "two.pdf");
         long reserved = 0;
-        LatestSnapshot progress = new();
+        LatestProgress progress = new();
         await device.Send(device.PairedWirelessCode!, files, progress, CancellationToken.None, bytes => { reserved = bytes; return Task.CompletedTask; });
         Assert.Equal(files.Sum(file => TransferPackage.PackagedSize(new FileInfo(file.Path).Length)), reserved);
         Assert.All(progress.Value!.Files, file => Assert.Equal(TransferProgressPhase.Complete, file.Phase));
@@ -74,7 +74,7 @@ public sealed class PairedTransferTests : IDisposable
     {
         using Peer peer = Peer.Start(Path.Combine(folder, "b"));
         await device.ConnectWireless(peer.Code, CancellationToken.None);
-        await Assert.ThrowsAsync<AllowanceException>(() => device.Send(peer.Code, Files("one.png"), new LatestSnapshot(), CancellationToken.None,
+        await Assert.ThrowsAsync<AllowanceException>(() => device.Send(peer.Code, Files("one.png"), new LatestProgress(), CancellationToken.None,
             _ => throw new AllowanceException(AllowanceError.Limit)));
         Assert.False(peer.Reports("RECEIVED", TimeSpan.FromSeconds(2)));
     }
@@ -86,14 +86,14 @@ public sealed class PairedTransferTests : IDisposable
         await host.CreateInvite(TransferMode.Wireless, CancellationToken.None);
         string code = host.LastInvite(TransferMode.Wireless)!;
         await device.ConnectWireless(code, CancellationToken.None);
-        await device.Send(code, Files("one.png"), new LatestSnapshot(), CancellationToken.None, _ => Task.CompletedTask);
+        await device.Send(code, Files("one.png"), new LatestProgress(), CancellationToken.None, _ => Task.CompletedTask);
         Assert.True(host.HasPendingWirelessFiles);
 
         host.PauseWirelessReceive();
         Assert.Null(host.LastInvite(TransferMode.Wireless));
         Assert.Null(host.PairedWirelessCode);
         List<TransferFile> restored = [];
-        await host.ReceivePendingWireless(new LatestSnapshot(), CancellationToken.None, restored.Add);
+        await host.ReceivePendingWireless(new LatestProgress(), CancellationToken.None, restored.Add);
         Assert.Equal("one.png", Assert.Single(restored).Name);
     }
 
@@ -104,11 +104,11 @@ public sealed class PairedTransferTests : IDisposable
         await device.CreateInvite(TransferMode.Cable, CancellationToken.None);
         string code = device.LastInvite(TransferMode.Cable)!;
         TransferFile[] files = Files("one.png", "two.pdf");
-        IReadOnlyList<TransferFile> packages = await device.Send(code, files, new LatestSnapshot(), CancellationToken.None,
+        IReadOnlyList<TransferFile> packages = await device.Send(code, files, new LatestProgress(), CancellationToken.None,
             _ => throw new InvalidOperationException("Cable packages need no allowance."));
         Assert.All(packages, package => Assert.EndsWith(".bellalia", package.Name));
 
-        IReadOnlyList<TransferFile> received = await device.ReceiveCable(code, packages, new LatestSnapshot(), CancellationToken.None);
+        IReadOnlyList<TransferFile> received = await device.ReceiveCable(code, packages, new LatestProgress(), CancellationToken.None);
         Assert.Equal(files.Select(file => file.Name), received.Select(file => file.Name));
         Assert.Equal(files.Select(file => Peer.Hash(file.Path)), received.Select(file => Peer.Hash(file.Path)));
     }
@@ -130,11 +130,5 @@ public sealed class PairedTransferTests : IDisposable
         WindowsDnsSd.Capabilities? capabilities = await WindowsDnsSd.ResolveCapabilities(found, CancellationToken.None);
         Assert.Equal(new IPEndPoint(expected.Address, expected.Port), capabilities!.Endpoint);
         Assert.False(capabilities.SupportsPin);
-    }
-
-    private sealed class LatestSnapshot : IProgress<TransferProgressSnapshot>
-    {
-        public TransferProgressSnapshot? Value { get; private set; }
-        public void Report(TransferProgressSnapshot value) => Value = value;
     }
 }
