@@ -234,8 +234,8 @@ internal sealed partial class LanReceiver : IDisposable
     private async Task Receive(TcpClient client)
     {
         using LanWire.Connection connection = new(client.GetStream(), stop.Token);
-        string senderNonce = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
-        await connection.WriteLine("OWLAN1 " + senderNonce).ConfigureAwait(false);
+        string challenge = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        await connection.WriteLine("OWLAN1 " + challenge).ConfigureAwait(false);
         string line = await connection.ReadLine(225).ConfigureAwait(false);
         string[] words = line.Split(' ');
         if (words is ["PIN1", _, _] && client.Client.RemoteEndPoint is IPEndPoint pinEndpoint)
@@ -248,7 +248,7 @@ internal sealed partial class LanReceiver : IDisposable
             lock (gate)
                 if (!listening)
                     return;
-            await LanWire.ReplyToCheck(connection, words[1], Code.Local.Token, senderNonce).ConfigureAwait(false);
+            await LanWire.ReplyToCheck(connection, words[1], Code.Local.Token, challenge).ConfigureAwait(false);
             return;
         }
         if (words is ["PAIR", _] && client.Client.RemoteEndPoint is IPEndPoint pairEndpoint)
@@ -256,7 +256,7 @@ internal sealed partial class LanReceiver : IDisposable
             byte[] acceptedToken = PairingCode.Decode(Code.Local.Token);
             try
             {
-                PairingCode offered = LanWire.OpenPairEnvelope(words[1], senderNonce, acceptedToken);
+                PairingCode offered = LanWire.OpenPairEnvelope(words[1], challenge, acceptedToken);
                 // The offered endpoint must be the address the connection actually came from, and
                 // it must not be this receiver's own token. This rejects a forwarded or reflected
                 // pair request.
@@ -266,7 +266,7 @@ internal sealed partial class LanReceiver : IDisposable
                 // persists past it.
                 using var reservation = ReservePairing(offered);
                 SetPair(offered);
-                await connection.WriteLine("PAIRED " + LanWire.PairProof(acceptedToken, senderNonce, words[1])).ConfigureAwait(false);
+                await connection.WriteLine("PAIRED " + LanWire.PairProof(acceptedToken, challenge, words[1])).ConfigureAwait(false);
             }
             finally
             {
@@ -275,20 +275,20 @@ internal sealed partial class LanReceiver : IDisposable
             return;
         }
         if (words is ["UNPAIR", _] && client.Client.RemoteEndPoint is IPEndPoint peer
-            && PairedCode?.Local?.Address.Equals(peer.Address) == true && await LanWire.ReplyToDisconnect(connection, words[1], Code.Local.Token, senderNonce).ConfigureAwait(false))
+            && PairedCode?.Local?.Address.Equals(peer.Address) == true && await LanWire.ReplyToDisconnect(connection, words[1], Code.Local.Token, challenge).ConfigureAwait(false))
             StopListening();
         // Only a canonical decimal size is accepted: NumberStyles.None rejects signs and spaces,
         // and the round-trip check rejects leading zeros, so "0100" and "100" can't name the same
         // transfer. The size must lie between an empty package's size and 4 GiB.
         if (words is not ["SEND", _, _, _] || !LanWire.IsLowerHex(words[2], 32) || !long.TryParse(words[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long size)
-            || size < TransferPackage.PackagedSize(0) || size > 4_294_967_296L
+            || size < TransferPackage.PackagedSize(0) || size > LanWire.MaxBytes
             || words[1] != size.ToString(System.Globalization.CultureInfo.InvariantCulture))
             return;
         string id = words[2];
         byte[] pairingToken = PairingCode.Decode(Code.Local.Token);
         try
         {
-            if (!LanWire.Matches(words[3], LanWire.Proof(pairingToken, "SEND", senderNonce, words[1], id)))
+            if (!LanWire.Matches(words[3], LanWire.Proof(pairingToken, "SEND", challenge, words[1], id)))
                 return;
             bool duplicate;
             lock (gate)
@@ -299,10 +299,10 @@ internal sealed partial class LanReceiver : IDisposable
                 // A repeated id is only accepted when its size matches the stored package, and it
                 // never adds to the quota. A new id must keep the total queued bytes within 4 GiB
                 // and the id count under MaxPackageIds.
-                if (duplicate ? existing!.Size != size : queuedBytes + size > 4_294_967_296L || packages.Count >= MaxPackageIds)
+                if (duplicate ? existing!.Size != size : queuedBytes + size > LanWire.MaxBytes || packages.Count >= MaxPackageIds)
                     return;
             }
-            await connection.WriteLine("READY " + LanWire.Proof(pairingToken, "READY", senderNonce, words[1], id)).ConfigureAwait(false);
+            await connection.WriteLine("READY " + LanWire.Proof(pairingToken, "READY", challenge, words[1], id)).ConfigureAwait(false);
 
             string path = Path.Combine(spool, id + ".bellalia");
             string partial = path + ".partial";
@@ -335,7 +335,7 @@ internal sealed partial class LanReceiver : IDisposable
                 catch (Exception ex) { copyFailure = ex; }
                 // The file is closed before any rethrow, so the finally below can delete the
                 // partial file on both success and failure.
-                if (target is not null) await target.DisposeAsync();
+                await target.DisposeAsync();
                 if (copyFailure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(copyFailure).Throw();
                 lock (gate)
                 {
@@ -362,7 +362,7 @@ internal sealed partial class LanReceiver : IDisposable
                 MarkActivity();
                 try
                 {
-                    await connection.WriteLine("OK " + LanWire.Proof(pairingToken, "OK", senderNonce, words[1], id)).ConfigureAwait(false);
+                    await connection.WriteLine("OK " + LanWire.Proof(pairingToken, "OK", challenge, words[1], id)).ConfigureAwait(false);
                 }
                 finally
                 {

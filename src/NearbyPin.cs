@@ -321,10 +321,10 @@ static class NearbyPin
         var bytes = new byte[cipherLength];
         try
         {
-            using var gcm = new AesGcm(key, 16);
+            using var gcm = new AesGcm(key, TagLength);
             gcm.Decrypt(
                 envelope.AsSpan(0, EnvelopeNonceLength), envelope.AsSpan(EnvelopeNonceLength, cipherLength),
-                envelope.AsSpan(^16), bytes, context);
+                envelope.AsSpan(^TagLength), bytes, context);
             var text = Encoding.UTF8.GetString(bytes);
             var code = PairingCode.Parse(text);
             // The decrypted text must parse, contain a local endpoint and reformat to exactly the
