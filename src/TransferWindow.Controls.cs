@@ -153,9 +153,9 @@ internal sealed partial class TransferWindow : Form
             }
             // Horizontal centring applies only without a symbol, because with one the left offset
             // above already centres the group.
-            var leadingOnly = TextAlign == ContentAlignment.MiddleCenter && Symbol is null ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Default;
+            var alignment = TextAlign == ContentAlignment.MiddleCenter && Symbol is null ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Default;
             TextRenderer.DrawText(graphics, Text, Font, new Rectangle(contentLeft, 0, Math.Max(0, Width - contentLeft - Padding.Right), Height),
-                textColor, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | leadingOnly);
+                textColor, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | alignment);
         }
     }
 
@@ -262,10 +262,10 @@ internal sealed partial class TransferWindow : Form
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
             // The hub is drawn last so it sits over the point where all lines meet.
-            var backupSize = LogicalToDeviceUnits(40);
-            using var backupTile = Rounded(Centered(center, backupSize, backupSize), LogicalToDeviceUnits(12));
-            using var backupBrush = new SolidBrush(DesktopPalette.Blue);
-            graphics.FillPath(backupBrush, backupTile);
+            var hubSize = LogicalToDeviceUnits(40);
+            using var hubTile = Rounded(Centered(center, hubSize, hubSize), LogicalToDeviceUnits(12));
+            using var hubBrush = new SolidBrush(DesktopPalette.Blue);
+            graphics.FillPath(hubBrush, hubTile);
             var symbolSize = LogicalToDeviceUnits(18);
             PaintSymbol(graphics, "sync", DesktopPalette.CardPaper, Centered(center, symbolSize, symbolSize));
         }

@@ -721,13 +721,13 @@ sealed partial class TransferWindow : Form
             "https://downloads.example/bellalia/");
         Add(panel, studio);
         var footer = Stack(new Padding(12, 0, 12, 13));
-        var card2 = CreateCard(9);
-        Add(card2, LabelText("Current plan", smallFont, DesktopPalette.Muted), 4);
+        var plan = CreateCard(9);
+        Add(plan, LabelText("Current plan", smallFont, DesktopPalette.Muted), 4);
         sidebarPlan = LabelText("Account and plan", buttonFont,
             DesktopPalette.Ink);
-        Add(card2, sidebarPlan, 5);
-        Add(card2, Link("Manage plan", () => Go(Page.Account)));
-        Add(footer, card2, 7);
+        Add(plan, sidebarPlan, 5);
+        Add(plan, Link("Manage plan", () => Go(Page.Account)));
+        Add(footer, plan, 7);
         sidebarStatus = LabelText("", smallFont, DesktopPalette.Muted);
         Add(footer, sidebarStatus);
         card.Controls.Add(panel, 0, 0);
