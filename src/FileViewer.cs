@@ -88,7 +88,7 @@ internal static partial class FileViewer
 
                 // Clamps each side to at least 1 pixel so an extreme aspect ratio cannot produce a
                 // zero-width bitmap.
-                return (Image?)new Bitmap(image, Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale)));
+                return new Bitmap(image, Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale)));
             });
         }
         catch (Exception error) when (

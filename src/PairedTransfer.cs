@@ -4,7 +4,7 @@ using System.Net;
 namespace Bellalia;
 
 /// <summary>
-/// Every transfer job goes through here: cable packages sealed and opened with a cable code, and
+/// Every transfer goes through here: cable packages sealed and opened with a cable code, and
 /// local Wi-Fi through this device's LanReceiver and the receiver named by a pairing code.
 /// </summary>
 internal sealed class PairedTransfer(string directory, Uri? mailbox) : IDisposable

@@ -25,12 +25,11 @@ internal static class Program
         }
 
         ApplicationConfiguration.Initialize();
-        Uri? mailbox = null;
         string pairingDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Bellalia",
             "Paired");
-        using PairedTransfer paired = new(pairingDirectory, mailbox);
+        using PairedTransfer paired = new(pairingDirectory, mailbox: null);
         using ApplicationContext context = new();
         using TransferWindow window = new(
             paired,

@@ -13,8 +13,7 @@ internal static class TransferPackage
     private const int MetadataSize = 8 + 2 + 255;
     private const int HeaderSize = 8 + 32;
     /// <summary>
-    /// The package starts with this 8-byte signature followed by a 32-byte random salt. Together
-    /// they form HeaderSize.
+    /// The package starts with this signature; the rest of its HeaderSize bytes are a random salt.
     /// </summary>
     private static readonly byte[] Signature = "BELLALIA\u0001"u8.ToArray();
     private static readonly UTF8Encoding StrictUtf8 = new(false, true);
