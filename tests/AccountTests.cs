@@ -115,7 +115,7 @@ public sealed class AccountTests : IDisposable
         Assert.Equal("That code expired. Generate a new one to try again.", account.Notice);
     }
 
-    private static async Task WaitFor(Func<bool> condition)
+    internal static async Task WaitFor(Func<bool> condition)
     {
         for (int attempt = 0; attempt < 50 && !condition(); attempt++) await Task.Delay(100);
         Assert.True(condition());

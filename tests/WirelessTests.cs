@@ -92,7 +92,7 @@ public sealed class WirelessTests : IDisposable
 
         await LanWire.Disconnect(host.Code.Local!, client.Code.Local!.Address, CancellationToken.None);
         // The host stops listening just after it has replied.
-        for (int attempt = 0; attempt < 50 && host.VisibleCode is not null; attempt++) await Task.Delay(100);
+        await AccountTests.WaitFor(() => host.VisibleCode is null);
         Assert.Null(host.PairedCode);
         Assert.Null(host.VisibleCode);
     }
